@@ -98,7 +98,10 @@ class Bench : IDisposable
     public void Dispose()
     {
         foreach (Process board in boards)
+        {
             board.Kill();
+            board.WaitForExit();
+        }
         Environment.CurrentDirectory = home;
         Directory.Delete(Dir, true);
     }
