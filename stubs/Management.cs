@@ -18,7 +18,15 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    // The found objects; off Windows they hold nothing to release.
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
     {
         string query;
 
@@ -27,9 +35,9 @@ namespace System.Management
             this.query = query;
         }
 
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
-            List<ManagementObject> result = new List<ManagementObject>();
+            ManagementObjectCollection result = new ManagementObjectCollection();
             string file = Regex.Match(query, @"\bFROM\s+(\w+)", RegexOptions.IgnoreCase).Groups[1].Value + ".txt";
             if (!File.Exists(file)) return result;
             int where = query.IndexOf(" WHERE ", StringComparison.OrdinalIgnoreCase);
@@ -48,6 +56,10 @@ namespace System.Management
                 if (keep) result.Add(obj);
             }
             return result;
+        }
+
+        public void Dispose()
+        {
         }
 
         // WQL's LIKE: % is any run of characters, _ any one character, case-insensitive.

@@ -111,9 +111,10 @@ class Program
     static List<string> FindCh340Ports()
     {
         List<string> result = new List<string>();
-        ManagementObjectSearcher searcher = new ManagementObjectSearcher(
-            "SELECT Name FROM Win32_PnPEntity WHERE PNPDeviceID LIKE '%VID_1A86%' AND Name LIKE '%(COM%'");
-        foreach (ManagementObject obj in searcher.Get())
+        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+            "SELECT Name FROM Win32_PnPEntity WHERE PNPDeviceID LIKE '%VID_1A86%' AND Name LIKE '%(COM%'"))
+        using (ManagementObjectCollection objects = searcher.Get())
+        foreach (ManagementObject obj in objects)
         {
             // A name like "USB-SERIAL CH340 (COM12)" yields "COM12"; the digits are read after the
             // first "COM".
