@@ -35,9 +35,7 @@ class Program
                             "Шаг 1 из 2: очистка указателя загрузки"))
                 return 1;
 
-            // The file names here must match the Firmware and Littlefs constants, since only those
-            // were checked.
-            if (!RunEsptool(port, "write_flash 0x10000 firmware.bin 0x910000 littlefs.bin",
+            if (!RunEsptool(port, "write_flash 0x10000 " + Firmware + " 0x910000 " + Littlefs,
                             "Шаг 2 из 2: запись прошивки (не отключайте устройство!)"))
                 return 1;
 
